@@ -23,4 +23,13 @@ public sealed record GeometryDiagnosticReport(
 public sealed class IfcGeometryException : IfcException
 {
     public GeometryDiagnosticReport Report { get; }
+
+    /// <summary>
+    /// The report can be null when the native side produced none.
+    /// </summary>
+    public IfcGeometryException(string message, uint status, GeometryDiagnosticReport? report)
+        : base(message, status)
+    {
+        Report = report!;
+    }
 }

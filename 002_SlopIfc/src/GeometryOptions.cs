@@ -2,6 +2,21 @@ using System.Diagnostics.CodeAnalysis;
 
 namespace SlopIfc;
 
+/// <summary>
+/// Bits of the flags word that the native geometry extractor reads.
+/// </summary>
+[Flags]
+public enum MeshExtractionFlags : uint
+{
+    Building = 1,
+    Analytical = 2,
+    IncludeVoids = 4,
+    SubtractOpenings = 8,
+    CoordinateToOrigin = 16,
+    IncludeBounds = 32,
+    IncludeNormals = 64,
+}
+
 public sealed record CurveQualityOptions
 {
     /// <summary>
@@ -41,10 +56,10 @@ public sealed record GeometryOptions
     public bool IncludeBounds { get; init; } = true;
     public bool IncludeNormals { get; init; } = true;
     /// <summary>
-    /// Empty lists mean no filtering by id or by entity type.
+    /// Null means no filtering by id or by entity type; an empty list selects nothing.
     /// </summary>
-    public IReadOnlyList<ulong> ExpressIds { get; init; } = [];
-    public IReadOnlyList<string> EntityTypes { get; init; } = [];
+    public IReadOnlyList<ulong>? ExpressIds { get; init; }
+    public IReadOnlyList<string>? EntityTypes { get; init; }
     public bool IncludeSubtypes { get; init; } = true;
     public GeometryDiagnosticMode Diagnostics { get; init; }
     public ulong DiagnosticCapacity { get; init; }

@@ -122,6 +122,13 @@ internal uint EntityTypeId(ulong id){lock(gate)return Entity(id).TypeId;}
 internal uint EntityAttributeCount(ulong id){lock(gate)return Entity(id).AttributeCount;}
 internal string? EntityGlobalId(ulong id){lock(gate){using var l=new HandleLease(handle);var entity=Entity(id);return entity.Guid.Length==0?null:Native.Decode(entity.Guid);}}
 internal string AttributeName(ulong id,ulong index){lock(gate){using var l=new HandleLease(handle);CheckOpen();Native.Check(Native.AttributeName(handle,id,index,out var text));return text.Decode();}}
+internal unsafe bool IsA(ulong id,string typeName){lock(gate){using var l=new HandleLease(handle);CheckOpen();byte[] name=Encoding.UTF8.GetBytes(typeName);fixed(byte*n=name){Native.Check(Native.IsA(handle,id,n,(ulong)name.Length,out uint result));return result!=0;}}}
+internal unsafe IfcValue Value(ulong id,ulong[] path){lock(gate){using var l=new HandleLease(handle);CheckOpen();fixed(ulong*p=path){Native.Check(Native.Value(handle,id,p,(ulong)path.Length,out NativeValue value));return value.Copy();}}}
+/// <summary>
+/// Callers must already hold the lock and a lease. The first call asks for the required count, the
+/// second fills an array of that size; the model does not change in between.
+/// </summary>
+private unsafe ulong[] QueryTypeIds(string typeName,bool includeSubtypes){CheckOpen();byte[] name=Encoding.UTF8.GetBytes(typeName);fixed(byte*n=name){Native.Check(Native.QueryType(handle,n,(ulong)name.Length,includeSubtypes?1u:0u,null,0,out ulong required));var ids=new ulong[required];fixed(ulong*p=ids)Native.Check(Native.QueryType(handle,n,(ulong)name.Length,includeSubtypes?1u:0u,p,(ulong)ids.Length,out required));return ids;}}
 /// <summary>
 /// Entities are built lazily from the id snapshot, so the list reflects the query at call time.
 /// </summary>
