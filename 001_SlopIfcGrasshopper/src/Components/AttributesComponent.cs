@@ -1,4 +1,5 @@
 using Grasshopper.Kernel;
+using Grasshopper.Kernel.Types;
 using SlopIfc.Grasshopper.Services;
 using SlopIfc.Grasshopper.Types;
 namespace SlopIfc.Grasshopper.Components;
@@ -85,7 +86,7 @@ public sealed class AttributesComponent : AsyncComponent<AttributeResult> {
     private static object Leaf(IfcValue value, ModelSession session) => value.Kind switch {
         IfcValueKind.Integer => value.Integer.ToString(System.Globalization.CultureInfo.InvariantCulture),
         IfcValueKind.Real => value.Real,
-        IfcValueKind.Text or IfcValueKind.Enumeration => value.Text,
+        IfcValueKind.String or IfcValueKind.Enumeration => value.Text,
         IfcValueKind.Reference => new EntityGoo(session, value.ReferenceId),
         IfcValueKind.Omitted => "$", IfcValueKind.Derived => "*",
         _ => new GH_ObjectWrapper(value)
