@@ -5,6 +5,7 @@
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Types;
 using Rhino;
+using Rhino.Geometry;
 using SlopIfc;
 using SlopIfc.Grasshopper;
 using SlopIfc.Grasshopper.Components;
@@ -64,5 +65,6 @@ static string Show(IGH_Goo? goo) => goo switch
     GH_Brep brep => $"brep {brep.Value.Faces.Count} faces{(brep.Value.IsSolid ? " solid" : "")}",
     GH_Colour colour => $"#{colour.Value.ToArgb():X8}",
     GH_Number number => number.Value.ToString("0.###"),
+    GH_ObjectWrapper { Value: Transform t } => $"translation ({t[0, 3]}, {t[1, 3]}, {t[2, 3]})",
     _ => goo.ToString() ?? "",
 };

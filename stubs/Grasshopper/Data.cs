@@ -31,6 +31,7 @@ public sealed class GH_Path : IEquatable<GH_Path>, IComparable<GH_Path>
 public interface IGH_Structure
 {
     IList<GH_Path> Paths { get; }
+    int DataCount { get; }
     IList Branch(GH_Path path);
 }
 

@@ -227,8 +227,8 @@ internal sealed class GH_DataAccess(GH_Component component) : IGH_DataAccess
 
     public bool SetDataList(int index, IEnumerable data)
     {
-        var output = Output(index);
-        foreach (var item in data) output.Append(item is null ? null : GH_Convert.ToGoo(item), new GH_Path(0));
+        var branch = Output(index).EnsurePath(new GH_Path(0));
+        foreach (var item in data) branch.Add(item is null ? null : GH_Convert.ToGoo(item));
         return true;
     }
 
@@ -298,7 +298,7 @@ public abstract class GH_Component : GH_DocumentObject
     public virtual void DocumentContextChanged(GH_Document document, GH_DocumentContext context) { }
 
     /// <summary>
-    /// Collects every input, then solves once when each required input has data. Before and after
+    /// Collects every input, then solves once when each required input has items. Before and after
     /// run whether or not the solve does.
     /// </summary>
     internal void Compute()
@@ -308,7 +308,7 @@ public abstract class GH_Component : GH_DocumentObject
         messages.Clear();
         foreach (IGH_OwnedParam input in Params.Input) input.Collect();
         BeforeSolveInstance();
-        var missing = Params.Input.Where(input => !input.Optional && input.VolatileData.Paths.Count == 0).ToArray();
+        var missing = Params.Input.Where(input => !input.Optional && input.VolatileData.DataCount == 0).ToArray();
         foreach (var input in missing) AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, $"Input parameter {input.Name} failed to collect data");
         if (missing.Length == 0) SolveInstance(new GH_DataAccess(this));
         AfterSolveInstance();

@@ -7,7 +7,6 @@
 
 #include <algorithm>
 #include <cmath>
-#include <cstdio>
 #include <limits>
 #include <map>
 #include <memory>
@@ -327,19 +326,35 @@ Mesh mesh(const Reader& r, const Entity& item, const CurveQuality& quality, uint
     return result;
 }
 
-// The first IfcUnitAssignment's IfcSIUnit length unit in metres; 1 without one.
-double lengthUnit(const Model& model) {
+// A length unit in metres: an IfcSIUnit with its prefix, or an IfcConversionBasedUnit's factor
+// (an IfcMeasureWithUnit) times its own unit.
+double metres(const Model& model, const Entity& unit) {
     static const std::map<std::string, double> prefixes = {
         {"EXA", 1e18}, {"PETA", 1e15}, {"TERA", 1e12}, {"GIGA", 1e9}, {"MEGA", 1e6}, {"KILO", 1e3},
         {"HECTO", 1e2}, {"DECA", 1e1}, {"DECI", 1e-1}, {"CENTI", 1e-2}, {"MILLI", 1e-3}, {"MICRO", 1e-6},
         {"NANO", 1e-9}, {"PICO", 1e-12}, {"FEMTO", 1e-15}, {"ATTO", 1e-18}};
+    if (isA(unit, "IfcSIUnit")) {
+        auto prefix = prefixes.find(attribute(unit, 2).text);
+        return prefix == prefixes.end() ? 1 : prefix->second;
+    }
+    const Entity* factor = model.find(attribute(unit, 3).reference);
+    const Entity* base = factor ? model.find(attribute(*factor, 1).reference) : nullptr;
+    if (!base || !isA(*factor, "IfcMeasureWithUnit") || !isA(*base, "IfcNamedUnit")) return 1;
+    return number(attribute(*factor, 0)) * metres(model, *base);
+}
+
+// The first IfcUnitAssignment's length unit in metres; 1 without one or when its factor is unreadable.
+double lengthUnit(const Model& model) {
     for (const Entity& assignment : model.entities) {
         if (!isA(assignment, "IfcUnitAssignment")) continue;
-        for (const Value& unit : attribute(assignment, 0).children) {
-            const Entity* si = model.find(unit.reference);
-            if (!si || !isA(*si, "IfcSIUnit") || attribute(*si, 1).text != "LENGTHUNIT") continue;
-            auto prefix = prefixes.find(attribute(*si, 2).text);
-            return prefix == prefixes.end() ? 1 : prefix->second;
+        for (const Value& value : attribute(assignment, 0).children) {
+            const Entity* unit = model.find(value.reference);
+            if (!unit || !isA(*unit, "IfcNamedUnit") || attribute(*unit, 1).text != "LENGTHUNIT") continue;
+            try {
+                return metres(model, *unit);
+            } catch (const Invalid&) {
+                return 1;
+            }
         }
         break;
     }
@@ -389,21 +404,6 @@ Material material(const Model& model, const Entity* style) {
     return result;
 }
 
-std::string quote(const std::string& text) {
-    std::string out = "\"";
-    for (char c : text) {
-        if (static_cast<unsigned char>(c) < 0x20) {
-            char escaped[8];
-            std::snprintf(escaped, sizeof escaped, "\\u%04x", c);
-            out += escaped;
-            continue;
-        }
-        if (c == '"' || c == '\\') out += '\\';
-        out += c;
-    }
-    return out + "\"";
-}
-
 struct Record {
     uint64_t product, item;
     std::string reason;
@@ -438,10 +438,6 @@ struct Diagnostics {
                    "\",\"item_id\":\"" + std::to_string(record.item) + "\",\"reason\":" + quote(record.reason) + "}";
         return out + "]}";
     }
-};
-
-struct Report {
-    std::string json;
 };
 
 struct PreparedGeometry {

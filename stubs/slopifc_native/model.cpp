@@ -3,6 +3,7 @@
 // valid until slopifc_native_close.
 #include "model.h"
 
+#include <cstdio>
 #include <cstdlib>
 #include <cstring>
 #include <fstream>
@@ -334,6 +335,21 @@ uint32_t fail(uint32_t status, const std::string& message) {
 }
 
 TextDescriptor describe(const std::string& text) { return {1, sizeof(TextDescriptor), 0, span(text)}; }
+
+std::string quote(const std::string& text) {
+    std::string out = "\"";
+    for (char c : text) {
+        if (static_cast<unsigned char>(c) < 0x20) {
+            char escaped[8];
+            std::snprintf(escaped, sizeof escaped, "\\u%04x", c);
+            out += escaped;
+            continue;
+        }
+        if (c == '"' || c == '\\') out += '\\';
+        out += c;
+    }
+    return out + "\"";
+}
 
 }  // namespace slopifc
 

@@ -87,4 +87,12 @@ static_assert(sizeof(TextDescriptor) == 32, "NativeText");
 
 TextDescriptor describe(const std::string& text);
 
+// A JSON report, readable until its close export.
+struct Report {
+    std::string json;
+};
+
+// The text as a JSON string literal, quotes and escapes included.
+std::string quote(const std::string& text);
+
 }  // namespace slopifc

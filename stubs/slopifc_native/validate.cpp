@@ -17,36 +17,17 @@
 
 #include <charconv>
 #include <cmath>
-#include <cstdio>
 
 namespace slopifc {
 namespace {
 
-struct Report {
-    std::string json;
-};
-
-std::string quote(const std::string& text) {
-    std::string out = "\"";
-    for (char c : text) {
-        if (c == '"' || c == '\\') {
-            out += '\\';
-            out += c;
-        } else if (static_cast<unsigned char>(c) < 0x20) {
-            char escape[8];
-            std::snprintf(escape, sizeof escape, "\\u%04x", c);
-            out += escape;
-        } else {
-            out += c;
-        }
-    }
-    return out + '"';
-}
-
+// The shortest text that reads back as the value, in plain notation where that fits.
 std::string number(double value) {
     if (!std::isfinite(value)) return "null";
-    char digits[32];
-    return std::string(digits, std::to_chars(digits, digits + sizeof digits, value).ptr);
+    char digits[64];
+    auto result = std::to_chars(digits, digits + sizeof digits, value, std::chars_format::fixed);
+    if (result.ec != std::errc()) result = std::to_chars(digits, digits + sizeof digits, value);
+    return std::string(digits, result.ptr);
 }
 
 std::string attributeName(const Entity& entity, size_t index) {

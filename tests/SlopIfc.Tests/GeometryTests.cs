@@ -85,6 +85,9 @@ public class GeometryTests
 
         using var metres = OpenSample(".LENGTHUNIT.,.MILLI.", ".LENGTHUNIT.,$");
         Assert.Equal(5000f, Prepare(metres, new()).GeometryBounds[3]);
+        using var feet = OpenSample("#10=IFCSIUNIT(*,.LENGTHUNIT.,.MILLI.,.METRE.);",
+            "#10=IFCCONVERSIONBASEDUNIT(*,.LENGTHUNIT.,'FOOT',#15);#15=IFCMEASUREWITHUNIT(IFCLENGTHMEASURE(0.3048),#14);");
+        Assert.Equal(1524f, Prepare(feet, new()).GeometryBounds[3]);
 
         // A concave slab outline is triangulated without overlap: 10 m2 by 0.2 m.
         using var concave = OpenSample("#132=IFCCARTESIANPOINT((5000.,5000.));", "#132=IFCCARTESIANPOINT((2000.,2000.));");

@@ -1,6 +1,8 @@
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Types;
+using System.Drawing;
 using Rhino;
+using Rhino.Geometry;
 using SlopIfc.Grasshopper.Components;
 using SlopIfc.Grasshopper.Types;
 
@@ -117,5 +119,66 @@ public class GrasshopperTests
         attributes.Params.Input[2].SetPersistentData(-1);
         Run();
         Assert.Equal("Child indices must be nonnegative.", Error(attributes));
+    }
+
+    [Fact]
+    public void GeometryGroupsAllProductsByTypeInDocumentUnits()
+    {
+        RhinoDoc.ActiveDoc = new RhinoDoc { ModelUnitSystem = UnitSystem.Meters };
+        var geometry = Add(new GeometryComponent(), Open(ModelTests.SamplePath).Params.Output[0]);
+        Run();
+        Assert.Equal(["IfcBuildingElementProxy", "IfcColumn", "IfcSlab", "IfcWall", "IfcWallStandardCase", "IfcWindow"], Texts(geometry, 6));
+        Assert.Equal(["191", "158", "143", "114", "108", "168"], Texts(geometry, 2));
+        Assert.Equal(["Default", "Steel", "Concrete", "Red brick", "Red brick", "Glass"], Texts(geometry, 4));
+        Assert.Equal(0.4, ((GH_Number)Items(geometry, 5)[5]!).Value, 6);
+        Assert.Equal(Color.FromArgb(102, 153, 204, 255), ((GH_Colour)Items(geometry, 1)[5]!).Value);
+        Assert.Equal(599999.0, World(geometry)[0, 3]);
+        Assert.Equal(6.0, MaxX(geometry, 2), 6);
+        Assert.All(Texts(geometry, 8), status => Assert.Equal("Disabled", status));
+        Assert.All(Items(geometry, 7), Assert.Null);
+
+        geometry.Params.Input[7].SetPersistentData(true);
+        Run();
+        Assert.All(Texts(geometry, 8), status => Assert.Equal("Converted", status));
+        Assert.All(Items(geometry, 7), brep => Assert.True(((GH_Brep)brep!).Value.IsSolid));
+
+        RhinoDoc.ActiveDoc = new RhinoDoc { ModelUnitSystem = UnitSystem.Millimeters };
+        geometry.ExpireSolution(false);
+        Run();
+        Assert.Equal(599999000.0, World(geometry)[0, 3]);
+        Assert.Equal(1.0, World(geometry)[0, 0]);
+        Assert.Equal(6000.0, MaxX(geometry, 2), 3);
+
+        RhinoDoc.ActiveDoc = new RhinoDoc { ModelUnitSystem = UnitSystem.None };
+        geometry.ExpireSolution(false);
+        Run();
+        Assert.Equal("Set the Rhino document to a supported physical unit system before preparing IFC geometry.", Error(geometry));
+        Assert.Empty(Items(geometry, 0));
+    }
+
+    [Fact]
+    public void GeometryOfAWiredSelection()
+    {
+        RhinoDoc.ActiveDoc = null;
+        var open = Open(ModelTests.SamplePath);
+        var query = Add(new QueryEntitiesComponent(), open.Params.Output[0]);
+        var geometry = Add(new GeometryComponent(), open.Params.Output[0], query.Params.Output[0]);
+        Run();
+        Assert.Equal(["IfcWall", "IfcWallStandardCase"], Texts(geometry, 6));
+        Assert.Equal(["114", "108"], Texts(geometry, 2));
+
+        query.Params.Input[1].SetPersistentData("IfcDoor");
+        Run();
+        Assert.Empty(geometry.RuntimeMessages(GH_RuntimeMessageLevel.Error));
+        Assert.Empty(Items(geometry, 0));
+        Assert.Empty(Items(geometry, 6));
+    }
+
+    private static Transform World(GH_Component geometry) => (Transform)((GH_ObjectWrapper)Items(geometry, 3)[0]!).Value;
+
+    private static double MaxX(GH_Component geometry, int mesh)
+    {
+        var value = ((GH_Mesh)Items(geometry, 0)[mesh]!).Value;
+        return Enumerable.Range(0, value.Vertices.Count).Max(i => value.Vertices.Point3dAt(i).X);
     }
 }
