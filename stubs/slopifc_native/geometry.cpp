@@ -100,11 +100,6 @@ struct Invalid {
     std::string reason;
 };
 
-const Value& attribute(const Entity& entity, size_t index) {
-    static const Value omitted;
-    return index < entity.attributes.size() ? entity.attributes[index] : omitted;
-}
-
 double number(const Value& value) {
     if (value.kind == Kind::Real) return value.real;
     if (value.kind == Kind::Integer) return static_cast<double>(value.integer);

@@ -16,6 +16,11 @@ const Entity* Model::find(uint64_t id) const {
     return found == positions.end() ? nullptr : &entities[found->second];
 }
 
+const Value& attribute(const Entity& entity, size_t index) {
+    static const Value omitted;
+    return index < entity.attributes.size() ? entity.attributes[index] : omitted;
+}
+
 namespace {
 
 thread_local std::string lastError;

@@ -64,6 +64,8 @@ const std::vector<std::string>& typeAttributes(uint32_t type);
 uint32_t findType(const std::string& name);  // case-insensitive; UnknownType when absent
 bool isSubtype(uint32_t type, uint32_t ancestor);
 bool isA(const Entity& entity, const char* typeName);
+// The entity's attribute, or an omitted value when the instance has fewer attributes.
+const Value& attribute(const Entity& entity, size_t index);
 const std::string& entityTypeName(const Entity& entity);
 
 // Sets the thread's last error text and returns the status.

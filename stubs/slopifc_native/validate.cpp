@@ -77,45 +77,39 @@ struct Validation {
     }
 };
 
-// The value of an attribute, or nullptr when the entity lacks it or it is omitted.
-const Value* attribute(const Entity* entity, size_t index) {
-    if (!entity || index >= entity->attributes.size() || entity->attributes[index].kind == Kind::Omitted) return nullptr;
-    return &entity->attributes[index];
-}
-
-std::string real(const Value* value) {
-    if (value && value->kind == Kind::Real) return number(value->real);
-    if (value && value->kind == Kind::Integer) return number(static_cast<double>(value->integer));
+std::string real(const Value& value) {
+    if (value.kind == Kind::Real) return number(value.real);
+    if (value.kind == Kind::Integer) return number(static_cast<double>(value.integer));
     return "null";
 }
 
-std::string text(const Value* value) { return value && value->kind == Kind::String ? quote(value->text) : "null"; }
+std::string text(const Value& value) { return value.kind == Kind::String ? quote(value.text) : "null"; }
 
-const Entity* target(const Model& model, const Value* value, const char* type) {
-    const Entity* entity = value && value->kind == Kind::Reference ? model.find(value->reference) : nullptr;
+const Entity* target(const Model& model, const Value& value, const char* type) {
+    const Entity* entity = value.kind == Kind::Reference ? model.find(value.reference) : nullptr;
     return entity && isA(*entity, type) ? entity : nullptr;
 }
 
 // An IfcSIUnit as its prefix and name (MILLIMETRE), an IfcConversionBasedUnit by its name.
 std::string unitName(const Entity* unit) {
     if (unit && isA(*unit, "IfcSIUnit")) {
-        const Value* prefix = attribute(unit, 2);
-        const Value* name = attribute(unit, 3);
-        if (name && name->kind == Kind::Enumeration) return quote((prefix && prefix->kind == Kind::Enumeration ? prefix->text : "") + name->text);
+        const Value& prefix = attribute(*unit, 2);
+        const Value& name = attribute(*unit, 3);
+        if (name.kind == Kind::Enumeration) return quote((prefix.kind == Kind::Enumeration ? prefix.text : "") + name.text);
     }
-    if (unit && isA(*unit, "IfcConversionBasedUnit")) return text(attribute(unit, 2));
+    if (unit && isA(*unit, "IfcConversionBasedUnit")) return text(attribute(*unit, 2));
     return "null";
 }
 
 // A compound plane angle: 3 or 4 integers (degrees, minutes, seconds, millionths of a second), all
 // negative for southern or western angles.
-std::string degrees(const Value* value) {
-    if (!value || value->kind != Kind::List || value->children.size() < 3 || value->children.size() > 4) return "null";
+std::string degrees(const Value& value) {
+    if (value.kind != Kind::List || value.children.size() < 3 || value.children.size() > 4) return "null";
     const int64_t millionths[] = {3600000000, 60000000, 1000000, 1};
     int64_t sum = 0;
-    for (size_t i = 0; i < value->children.size(); i++) {
-        if (value->children[i].kind != Kind::Integer) return "null";
-        sum += value->children[i].integer * millionths[i];
+    for (size_t i = 0; i < value.children.size(); i++) {
+        if (value.children[i].kind != Kind::Integer) return "null";
+        sum += value.children[i].integer * millionths[i];
     }
     return number(static_cast<double>(sum) / 3600000000.0);
 }
@@ -129,25 +123,25 @@ std::string georeferencing(const Model& model) {
     }
     std::string json = "{\"map_conversion\":";
     if (conversion) {
-        json += "{\"eastings\":" + real(attribute(conversion, 2)) + ",\"northings\":" + real(attribute(conversion, 3)) +
-                ",\"orthogonal_height\":" + real(attribute(conversion, 4)) + ",\"x_axis_abscissa\":" + real(attribute(conversion, 5)) +
-                ",\"x_axis_ordinate\":" + real(attribute(conversion, 6)) + ",\"scale\":" + real(attribute(conversion, 7)) + "}";
+        json += "{\"eastings\":" + real(attribute(*conversion, 2)) + ",\"northings\":" + real(attribute(*conversion, 3)) +
+                ",\"orthogonal_height\":" + real(attribute(*conversion, 4)) + ",\"x_axis_abscissa\":" + real(attribute(*conversion, 5)) +
+                ",\"x_axis_ordinate\":" + real(attribute(*conversion, 6)) + ",\"scale\":" + real(attribute(*conversion, 7)) + "}";
     } else {
         json += "null";
     }
-    const Entity* crs = conversion ? target(model, attribute(conversion, 1), "IfcProjectedCRS") : nullptr;
+    const Entity* crs = conversion ? target(model, attribute(*conversion, 1), "IfcProjectedCRS") : nullptr;
     json += ",\"projected_crs\":";
     if (crs) {
-        json += "{\"name\":" + text(attribute(crs, 0)) + ",\"geodetic_datum\":" + text(attribute(crs, 2)) +
-                ",\"map_projection\":" + text(attribute(crs, 4)) + ",\"map_zone\":" + text(attribute(crs, 5)) +
-                ",\"map_unit\":" + unitName(target(model, attribute(crs, 6), "IfcNamedUnit")) + "}";
+        json += "{\"name\":" + text(attribute(*crs, 0)) + ",\"geodetic_datum\":" + text(attribute(*crs, 2)) +
+                ",\"map_projection\":" + text(attribute(*crs, 4)) + ",\"map_zone\":" + text(attribute(*crs, 5)) +
+                ",\"map_unit\":" + unitName(target(model, attribute(*crs, 6), "IfcNamedUnit")) + "}";
     } else {
         json += "null";
     }
     json += ",\"site\":";
     if (site) {
-        json += "{\"ref_latitude\":" + degrees(attribute(site, 9)) + ",\"ref_longitude\":" + degrees(attribute(site, 10)) +
-                ",\"ref_elevation\":" + real(attribute(site, 11)) + "}";
+        json += "{\"ref_latitude\":" + degrees(attribute(*site, 9)) + ",\"ref_longitude\":" + degrees(attribute(*site, 10)) +
+                ",\"ref_elevation\":" + real(attribute(*site, 11)) + "}";
     } else {
         json += "null";
     }
