@@ -1,7 +1,7 @@
 // Stand-in for the native SlopIfc engine: geometry preparation. It replaces the real engine's
 // geometry kernel with plain meshing of extruded rectangle, circle and polyline profiles, faceted
 // breps and triangulated face sets, and serves the geometry, report and batch-iterator exports of
-// the C ABI in the RenderDescriptor layout of 002_SlopIfc/src/SlopIfc.cs. Openings are not
+// the C ABI in the RenderDescriptor layout of SlopIfc/src/SlopIfc.cs. Openings are not
 // subtracted from the elements they void.
 #include "model.h"
 

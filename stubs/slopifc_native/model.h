@@ -1,6 +1,6 @@
 // Stand-in for the native SlopIfc engine (slopifc_native): not the real engine. It parses IFC STEP
-// text itself and serves the C ABI that 002_SlopIfc/src/Native.cs binds to. This header holds the
-// parsed model and the descriptor layouts that 002_SlopIfc/src/SlopIfc.cs checks.
+// text itself and serves the C ABI that SlopIfc/src/Native.cs binds to. This header holds the
+// parsed model and the descriptor layouts that SlopIfc/src/SlopIfc.cs checks.
 #pragma once
 #include <atomic>
 #include <cstdint>
