@@ -404,7 +404,7 @@ struct Record {
     std::string reason;
 };
 
-// GeometryDiagnosticReport in DiagnosticsAndMutation.cs. Every failed item is counted by reason;
+// GeometryDiagnosticReport in GeometryDiagnostics.cs. Every failed item is counted by reason;
 // records are kept up to the capacity, and none in mode off.
 struct Diagnostics {
     uint32_t mode = Off;
