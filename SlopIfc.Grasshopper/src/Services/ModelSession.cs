@@ -98,7 +98,7 @@ public sealed class ModelSession : IDisposable
                 {
                     cancellation.ThrowIfCancellationRequested();
                     if (typeNames.TryGetValue(
-                            (uint)snapshot.EntityTypeIds[index],
+                            snapshot.EntityTypeIds[index],
                             out string cached))
                         result.Add(snapshot.EntityExpressIds[index], cached);
                     else
