@@ -139,8 +139,8 @@ public static class RhinoGeometryConverter
             int offset = i * 4;
             for (int c = 0; c < 4; c++) if (!float.IsFinite(snapshot.MaterialRgba[offset + c])) throw Invalid("Material contains a non-finite colour.");
             // Channels are clamped to 0..1 and then rounded. For example, 0.5 gives 128.
-            int R(int o) => (int)Math.Round(Math.Clamp(snapshot.MaterialRgba[offset + o], 0f, 1f) * 255f);
-            return new RhinoMaterial(name, Color.FromArgb(R(0), R(1), R(2)), Math.Clamp(snapshot.MaterialRgba[offset + 3], 0f, 1f));
+            int Channel(int o) => (int)Math.Round(Math.Clamp(snapshot.MaterialRgba[offset + o], 0f, 1f) * 255f);
+            return new RhinoMaterial(name, Color.FromArgb(Channel(0), Channel(1), Channel(2)), Math.Clamp(snapshot.MaterialRgba[offset + 3], 0f, 1f));
         }).ToArray();
     }
 

@@ -76,26 +76,26 @@ internal struct NativeBatchMemory
 
 internal sealed class GeometryIteratorHandle : SafeHandleZeroOrMinusOneIsInvalid
 {
-    private readonly HandleLease parserLease;
+    private readonly HandleLease modelLease;
     private readonly object gate;
 
-    internal GeometryIteratorHandle(nint pointer, ModelHandle parser, object gate)
+    internal GeometryIteratorHandle(nint pointer, ModelHandle model, object gate)
         : base(ownsHandle: true)
     {
         this.gate = gate;
-        // The lease keeps the parser handle alive for as long as this iterator exists.
-        parserLease = new HandleLease(parser);
+        // The lease keeps the model handle alive for as long as this iterator exists.
+        modelLease = new HandleLease(model);
         SetHandle(pointer);
     }
 
     protected override bool ReleaseHandle()
     {
         // Closing takes the same gate as Next and GetReport so the native iterator is never freed
-        // while another call is using it; the parser lease is released even if close throws.
+        // while another call is using it; the model lease is released even if close throws.
         lock (gate)
         {
             try { Native.GeometryIteratorClose(handle); }
-            finally { parserLease.Dispose(); }
+            finally { modelLease.Dispose(); }
         }
         return true;
     }

@@ -70,7 +70,7 @@ if(options.Diagnostics!=GeometryDiagnosticMode.Off||options.CurveQuality is not 
 // The error text is read only on failure, before anything else can reach the native last-error
 // slot. The report is deserialized with snake_case names even when preparation failed, so callers
 // still get diagnostics.
-string message=status==0?string.Empty:Marshal.PtrToStringUTF8(Native.LastError())??"Geometry preparation failed.";GeometryDiagnosticReport? report=null;if(reportHandle!=0){uint status2=Native.GeometryReportJson(reportHandle,out nint ptr,out ulong length);if(status2!=0)throw new IfcGeometryException(message+" Geometry report serialization failed.",status2,null);string json=Native.Decode(new NativeSpan{Pointer=ptr,Length=length});report=JsonSerializer.Deserialize<GeometryDiagnosticReport>(json,new JsonSerializerOptions{PropertyNamingPolicy=JsonNamingPolicy.SnakeCaseLower});}
+string message=status==0?string.Empty:Marshal.PtrToStringUTF8(Native.LastError())??"Geometry preparation failed.";GeometryDiagnosticReport? report=null;if(reportHandle!=0){uint reportStatus=Native.GeometryReportJson(reportHandle,out nint ptr,out ulong length);if(reportStatus!=0)throw new IfcGeometryException(message+" Geometry report serialization failed.",reportStatus,null);string json=Native.Decode(new NativeSpan{Pointer=ptr,Length=length});report=JsonSerializer.Deserialize<GeometryDiagnosticReport>(json,new JsonSerializerOptions{PropertyNamingPolicy=JsonNamingPolicy.SnakeCaseLower});}
 // Status 7 is surfaced as OperationCanceledException, and the partial report goes into the
 // exception's Data under "GeometryReport".
 if(status==7){var exception=new OperationCanceledException(message,cancellationToken);exception.Data["GeometryReport"]=report;throw exception;}

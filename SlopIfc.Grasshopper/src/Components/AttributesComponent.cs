@@ -26,8 +26,8 @@ public sealed class AttributesComponent : AsyncComponent<AttributeResult> {
         ulong[] children = [.. Items<GH_Integer>(data, 2).Select(index => index.Value < 0 ? throw new ArgumentException("Child indices must be nonnegative.") : (ulong)index.Value)];
         // The cache key covers the entity set, the trimmed selector and the child path joined with
         // commas, so a change to any of them recomputes.
-        var work = (EntityInputs.Key(entities), selector, string.Join(",", children));
-        Compute(work, token => {
+        var key = (EntityInputs.Key(entities), selector, string.Join(",", children));
+        Compute(key, token => {
             object[] values = new object[entities.Count];
             string[] kinds = new string[entities.Count];
             string[] counts = new string[entities.Count];

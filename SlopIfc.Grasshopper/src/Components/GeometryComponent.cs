@@ -113,15 +113,15 @@ public sealed class GeometryComponent : AsyncComponent<GroupedGeometryResult>
 
         // Without an active document the geometry falls back to meters. Unitless or custom units
         // have no defined scale from meters, so they are refused.
-        var document = RhinoDoc.ActiveDoc?.ModelUnitSystem ?? global::Rhino.UnitSystem.Meters;
-        if (document is global::Rhino.UnitSystem.None or global::Rhino.UnitSystem.CustomUnits or global::Rhino.UnitSystem.Unset)
+        var unitSystem = RhinoDoc.ActiveDoc?.ModelUnitSystem ?? global::Rhino.UnitSystem.Meters;
+        if (unitSystem is global::Rhino.UnitSystem.None or global::Rhino.UnitSystem.CustomUnits or global::Rhino.UnitSystem.Unset)
         {
             throw new ArgumentException("Set the Rhino document to a supported physical unit system before preparing IFC geometry.");
         }
 
         // Snapshot coordinates are in meters. With a millimeter document, for example, the scale
         // is 1000.
-        var scale = RhinoMath.UnitScale(global::Rhino.UnitSystem.Meters, document);
+        var scale = RhinoMath.UnitScale(global::Rhino.UnitSystem.Meters, unitSystem);
         var nurbs = Single<GH_Boolean>(data, 7).Value;
         var tolerance = RhinoDoc.ActiveDoc?.ModelAbsoluteTolerance ?? 1e-3;
         // The NURBS flag and tolerance are not in geometryKey but are part of the compute key, so
